@@ -51,7 +51,7 @@ public partial class App : Application
         ApplyRunAtStartup(Manager.Settings.RunAtStartup);
         Manager.Tools.EnsureInBackground();
         foreach (var done in Manager.Items)
-            if (done.Status == DownloadStatus.Complete) _announcedComplete.Add(done.Id);
+            if (done.Status == DownloadStatus.Completed) _announcedComplete.Add(done.Id);
 
         _main = new MainWindow();
         SetupTray();
@@ -64,7 +64,7 @@ public partial class App : Application
         });
         Manager.ItemChanged += item =>
         {
-            if (item.Status != DownloadStatus.Complete) return;
+            if (item.Status != DownloadStatus.Completed) return;
             Dispatcher.InvokeAsync(() =>
             {
                 if (_announcedComplete.Add(item.Id))

@@ -13,6 +13,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using LightDownloader.Core.Http;
 using LightDownloader.Core.Models;
+using LightDownloader.Core.Util;
 
 namespace LightDownloader.Core.Engine;
 

@@ -7,9 +7,18 @@ using LightDownloader.Core.Util;
 
 namespace LightDownloader.Core.Models;
 
+/*
+ * Lists the states a download passes through and the three kinds of job.
+ */
 public enum DownloadStatus { Queued, Connecting, Downloading, Paused, Completed, Error, Cancelled }
 
-public enum DownloadKind { File, Video, Convert }
+public enum DownloadKind
+{
+    File,
+    Video,
+    /// <summary>Convert a local file to another format with ffmpeg.</summary>
+    Convert
+}
 
 public sealed class DownloadItem : INotifyPropertyChanged
 {

@@ -12,7 +12,8 @@ public sealed class DownloadRequest
     public string? UserAgent { get; set; }
     public string? Cookies { get; set; }
     public Dictionary<string, string>? Headers { get; set; }
-    /// <summary>"file" (default) or "video" — video URLs are routed to yt-dlp.</summary>
+    /// <summary>"file" (default), "video" — video URLs are routed to yt-dlp — or "convert",
+    /// where Url is a local file for ffmpeg.</summary>
     public string? Kind { get; set; }
     /// <summary>Video/audio only: "video", "mp3", or "m4a".</summary>
     public string? Format { get; set; }

@@ -182,7 +182,7 @@ public sealed class ToolProvisioner
 
             string actual;
             await using (var check = File.OpenRead(zipPath))
-                actual = Convert.ToHexString(await SHA256.HashDataAsync(check, ct).ConfigureAwait(false));
+                actual = System.Convert.ToHexString(await SHA256.HashDataAsync(check, ct).ConfigureAwait(false));
 
             if (!actual.Equals(expected, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The deno download is damaged.");
