@@ -70,15 +70,22 @@ public class ManagerTests
         Assert.Contains("Couldn't reach the server", item.Error);
     }
 
-    [Fact]
-    public async Task GlobalLimitSetThroughUpdateSettingsSlowsADownload()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task GlobalOrPerItemLimitSlowsADownload(bool perItem)
     {
         using var mgr = Support.Manager(_dir);
-        var s = mgr.Settings.Clone();
-        s.SpeedLimitBytesPerSec = 250_000;
-        mgr.UpdateSettings(s);
         var sw = Stopwatch.StartNew();
-        var item = AddFile(mgr, "slow.bin", 500_000);
+        var item = AddFile(mgr, "slow.bin", 500_000, start: false);
+        if (perItem) mgr.SetSpeedLimit(item, 250_000);
+        else
+        {
+            var s = mgr.Settings.Clone();
+            s.SpeedLimitBytesPerSec = 250_000;
+            mgr.UpdateSettings(s);
+        }
+        mgr.Start(item);
         await Support.WaitFor(() => item.Status == DownloadStatus.Completed);
         Assert.True(sw.Elapsed.TotalSeconds >= 1.5, $"took {sw.Elapsed}");
     }
