@@ -34,17 +34,9 @@ public partial class NewDownloadWindow : Window
 
         UrlBox.Text = _request.Url;
         NameBox.Text = _request.FileName ?? _request.Title ?? "";
-        FolderBox.Text = !string.IsNullOrWhiteSpace(_request.SaveFolder) ? _request.SaveFolder : CategoryFolder(NameBox.Text);
+        FolderBox.Text = !string.IsNullOrWhiteSpace(_request.SaveFolder) ? _request.SaveFolder
+            : Manager.FolderFor(_video ? "Video" : Categories.FromFileName(NameBox.Text));
         OnNameChanged(this, null!);
-    }
-
-    /// <summary>The folder set for the file's category, else the download folder.</summary>
-    private string CategoryFolder(string name)
-    {
-        var category = _video ? "Video" : Categories.FromFileName(name);
-        return Manager.Settings.CategoryFolders.TryGetValue(category, out var folder) && !string.IsNullOrWhiteSpace(folder)
-            ? folder
-            : Manager.Settings.DownloadFolder;
     }
 
     private void OnNameChanged(object sender, TextChangedEventArgs e)
