@@ -72,11 +72,15 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         var w = new ConvertWindow(Path.GetFileName(dlg.FileName)) { Owner = this };
         if (w.ShowDialog() != true) return;
+        // The same format gets a name of its own, so the result never stands on the source.
+        var name = Path.GetFileNameWithoutExtension(dlg.FileName);
+        if (string.Equals(Path.GetExtension(dlg.FileName), w.TargetExtension, StringComparison.OrdinalIgnoreCase))
+            name += " (converted)";
         Manager.Add(new DownloadRequest
         {
             Url = dlg.FileName,
             Kind = "convert",
-            FileName = Path.GetFileNameWithoutExtension(dlg.FileName) + w.TargetExtension,
+            FileName = name + w.TargetExtension,
             SaveFolder = Path.GetDirectoryName(dlg.FileName),
         }, start: true);
     }

@@ -41,9 +41,12 @@ public class ManagerTests
         Assert.True(second.LastTryAt >= first.CompletedAt);
     }
 
-    [Fact]
-    public async Task PausedDownloadResumesAfterRestart()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // A server that ignores Range sends the whole file again.
+    public async Task PausedDownloadResumesAfterRestart(bool ranges)
     {
+        _server.Ranges = ranges;
         DownloadItem item;
         using (var mgr = Support.Manager(_dir, s => s.SpeedLimitBytesPerSec = 300_000))
         {

@@ -24,7 +24,7 @@ public class VideoTests : IDisposable
 
     private async Task<DownloadItem> Fetch(string path, string format)
     {
-        var item = _mgr.Add(new DownloadRequest { Url = _server.Url(path), Kind = "video", Format = format, Title = "My clip" }, true);
+        var item = _mgr.Add(new DownloadRequest { Url = _server.Url(path), Kind = "video", Format = format, Title = "Clip v1.2 final" }, true);
         await Support.WaitFor(() => item.Status is DownloadStatus.Completed or DownloadStatus.Error, 60);
         return item;
     }
@@ -42,9 +42,9 @@ public class VideoTests : IDisposable
     {
         var item = await Fetch("clip.mp4", "best");
         Assert.Equal(DownloadStatus.Completed, item.Status);
-        Assert.Equal("My clip.mp4", item.FileName);
+        Assert.Equal("Clip v1.2 final.mp4", item.FileName);
         Assert.Equal(100, item.PercentOverride);
-        Assert.Equal(_clip, File.ReadAllBytes(Path.Combine(_dir, "dl", "My clip.mp4")));
+        Assert.Equal(_clip, File.ReadAllBytes(Path.Combine(_dir, "dl", "Clip v1.2 final.mp4")));
     }
 
     [Fact]
@@ -52,7 +52,7 @@ public class VideoTests : IDisposable
     {
         var item = await Fetch("clip.mp4", "mp3");
         Assert.Equal(DownloadStatus.Completed, item.Status);
-        Assert.Equal("My clip.mp3", item.FileName);
+        Assert.Equal("Clip v1.2 final.mp3", item.FileName);
         Assert.Equal(new FileInfo(item.FullPath).Length, item.TotalSize);
     }
 

@@ -269,7 +269,7 @@ public sealed class DownloadEngine
                 // to continue from scratch when this is the whole file (single segment).
                 if (resp.StatusCode == HttpStatusCode.OK && seg.Start == 0 && item.Segments.Count == 1)
                 {
-                    ranged = false; // re-stream from the beginning; Downloaded already counts what we wrote
+                    ranged = false; // re-stream from the beginning; the segment starts over below
                 }
                 else
                 {
@@ -281,6 +281,13 @@ public sealed class DownloadEngine
             else
             {
                 resp.EnsureSuccessStatusCode(); // Fail fast on 4xx/5xx instead of streaming the error page
+            }
+
+            // A body sent without a range is the whole file, so the segment starts over.
+            if (!ranged)
+            {
+                seg.Downloaded = 0;
+                from = seg.Start;
             }
 
             // Seeks to the segment's next unwritten byte, so each handle writes only inside its

@@ -11,6 +11,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using LightDownloader.Core.Models;
 using LightDownloader.Core.Tools;
+using LightDownloader.Core.Util;
 using LightDownloader.Core.Video;
 
 namespace LightDownloader.Core.Engine;
@@ -41,8 +42,10 @@ public sealed class VideoFetcher
             throw new InvalidOperationException("ffmpeg is still downloading in the background. Try again shortly.");
 
         Directory.CreateDirectory(item.SaveFolder);
-        // yt-dlp reads '%' as the start of a template field.
-        var stem = Path.GetFileNameWithoutExtension(item.FileName).Replace("%", "%%");
+        // Only a media extension is taken off: a title such as "Dr. Who" is a name, not "Dr" plus
+        // an extension. yt-dlp reads '%' as the start of a template field.
+        var stem = (Categories.FromFileName(item.FileName) is "Video" or "Music"
+            ? Path.GetFileNameWithoutExtension(item.FileName) : item.FileName).Replace("%", "%%");
         var args = new List<string>
         {
             "--newline", "--progress", "--no-playlist", "--encoding", "utf-8",
