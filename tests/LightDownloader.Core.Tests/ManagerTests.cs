@@ -42,13 +42,14 @@ public class ManagerTests
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)] // A server that ignores Range sends the whole file again.
-    public async Task PausedDownloadResumesAfterRestart(bool ranges)
+    [InlineData(true, true)]
+    [InlineData(false, false)] // A server that ignores Range sends the whole file again.
+    [InlineData(true, false)] // So does one that stops honouring it, to a one-connection download.
+    public async Task PausedDownloadResumesAfterRestart(bool ranges, bool rangesOnResume)
     {
         _server.Ranges = ranges;
         DownloadItem item;
-        using (var mgr = Support.Manager(_dir, s => s.SpeedLimitBytesPerSec = 300_000))
+        using (var mgr = Support.Manager(_dir, s => { s.SpeedLimitBytesPerSec = 300_000; s.DefaultConnections = rangesOnResume ? 8 : 1; }))
         {
             item = AddFile(mgr, "resume.bin", 1_500_000);
             await Support.WaitFor(() => item.Downloaded > 200_000);
@@ -59,6 +60,7 @@ public class ManagerTests
         var loaded = Assert.Single(again.Items);
         Assert.Equal(DownloadStatus.Paused, loaded.Status);
         Assert.InRange(loaded.Downloaded, 200_000, 1_499_999);
+        _server.Ranges = rangesOnResume;
         again.Start(loaded);
         await Support.WaitFor(() => loaded.Status == DownloadStatus.Completed);
         Assert.Equal(_server.Files["resume.bin"], File.ReadAllBytes(loaded.FullPath));

@@ -56,6 +56,12 @@ public class PartsTests
         sw.Restart();
         for (int i = 0; i < 5; i++) await limited.ThrottleAsync(60_000, default);
         Assert.InRange(sw.Elapsed.TotalSeconds, 1.3, 3.0);
+
+        // A rate below one read's size still lets the read through once enough time has passed.
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        sw.Restart();
+        await new RateLimiter(50_000).ThrottleAsync(65536, cts.Token);
+        Assert.InRange(sw.Elapsed.TotalSeconds, 1.0, 3.0);
     }
 
     [Fact]
@@ -134,7 +140,7 @@ public class PartsTests
 
         private readonly byte[] _ffmpeg = Zip("ffmpeg-build/bin/ffmpeg.exe", "ffmpeg-build/bin/ffprobe.exe", "ffmpeg-build/README.txt");
         private readonly byte[] _deno = Zip("deno.exe");
-        public int DenoZips;
+        public int DenoZips, FfmpegZips;
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -145,6 +151,7 @@ public class PartsTests
                 : url.Contains("ffmpeg") ? _ffmpeg
                 : url.Contains("deno") ? _deno : throw new InvalidOperationException(url);
             if (body == _deno) Interlocked.Increment(ref DenoZips);
+            if (body == _ffmpeg) Interlocked.Increment(ref FfmpegZips);
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
         }
     }
@@ -171,6 +178,22 @@ public class PartsTests
         Assert.True(tools.HasYtDlp && tools.HasFfmpeg && File.Exists(Path.Combine(tools.ToolsDir, "ffprobe.exe")));
         Assert.Equal(goodChecksum, tools.HasDeno);
         Assert.False(File.Exists(Path.Combine(tools.ToolsDir, "README.txt")));
+    }
+
+    [Fact]
+    public async Task FfmpegIsNotKeptWhenItsExtractionFails()
+    {
+        var sites = new ToolSites(goodChecksum: true);
+        var tools = new ToolProvisioner(new HttpClient(sites), Support.NewDir());
+        // A folder in ffprobe.exe's place makes the extraction fail halfway, as a locked file would.
+        Directory.CreateDirectory(Path.Combine(tools.ToolsDir, "ffprobe.exe"));
+        using var cts = new CancellationTokenSource();
+        var ensure = tools.EnsureAsync(cts.Token);
+        await Support.WaitFor(() => sites.FfmpegZips > 0);
+        await Task.Delay(300);
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ensure);
+        Assert.False(tools.HasFfmpeg);
     }
 
     [Fact]

@@ -93,8 +93,8 @@ public sealed class FfmpegConverter
         catch (OperationCanceledException)
         {
             // Kill and delete are each wrapped on their own, so a failure in either still rethrows
-            // the cancellation.
-            try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { }
+            // the cancellation. The wait lets ffmpeg release the output before it is deleted.
+            try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); proc.WaitForExit(); } catch { }
             try { if (File.Exists(output)) File.Delete(output); } catch { }
             throw;
         }

@@ -3,9 +3,9 @@
  * segments yet, stores the final URL, size, range support and validators on the item, and cuts the
  * size into byte ranges. It then preallocates the target file and streams every unfinished range
  * through DownloadSegmentAsync. Progress lives in the shared SegmentState objects, and each
- * attempt asks for bytes from Start + Downloaded, so retries and later RunAsync calls continue
- * rather than restart. Every chunk waits on the global limiter and the optional per-item limiter
- * before it is written at its own offset.
+ * ranged attempt asks for bytes from Start + Downloaded, so retries and later RunAsync calls continue
+ * rather than restart; a body sent without a range starts its segment over. Every chunk waits on the
+ * global limiter and the optional per-item limiter before it is written at its own offset.
  */
 using System.Buffers;
 using System.IO;
@@ -206,8 +206,8 @@ public sealed class DownloadEngine
             }
 
             // ct can be cancelled after a catch filter has already run, so it is checked again
-            // before a retry is counted.
-            if (ct.IsCancellationRequested) return;
+            // before a retry is counted, and throws so the run does not finish as if complete.
+            ct.ThrowIfCancellationRequested();
 
             // Pre-increment allows the first try plus MaxRetriesPerSegment retries, so the sixth
             // failure throws.

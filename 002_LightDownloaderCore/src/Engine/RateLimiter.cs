@@ -1,7 +1,8 @@
 /*
  * Meters byte counts against a bucket of tokens. The bucket refills from elapsed Stopwatch time at
- * the configured rate and holds at most one second's worth. ThrottleAsync takes tokens under the
- * lock, and when it is short it sleeps about as long as the deficit needs, then checks again.
+ * the configured rate, and ThrottleAsync caps it at one second's worth, or at one request when that
+ * is larger. ThrottleAsync takes tokens under the lock, and when it is short it sleeps about as
+ * long as the deficit needs, then checks again.
  * SetLimit counts the time already elapsed at the old rate before it switches.
  */
 using System.Diagnostics;
@@ -69,7 +70,8 @@ public sealed class RateLimiter
         long now = Stopwatch.GetTimestamp();
         double elapsedSec = (now - _lastTicks) / (double)Stopwatch.Frequency;
         _lastTicks = now;
+        // Not capped here: ThrottleAsync's cap lets a request larger than the rate fill up.
         if (_bytesPerSecond > 0)
-            _tokens = Math.Min(_bytesPerSecond, _tokens + elapsedSec * _bytesPerSecond);
+            _tokens += elapsedSec * _bytesPerSecond;
     }
 }

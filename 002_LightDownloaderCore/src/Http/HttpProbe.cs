@@ -50,9 +50,10 @@ public static class HttpProbe
         }
         else
         {
-            // Range not usable — single stream, no segmentation, size from Content-Length.
+            // Range not usable — single stream, no segmentation, size from Content-Length. A 206
+            // without a total carries only the one-byte range, so the size stays unknown.
             result.SupportsRanges = false;
-            result.TotalSize = resp.Content.Headers.ContentLength ?? -1;
+            result.TotalSize = resp.StatusCode == HttpStatusCode.PartialContent ? -1 : resp.Content.Headers.ContentLength ?? -1;
         }
 
         result.FileName = ResolveFileName(resp, result.FinalUrl);

@@ -146,6 +146,8 @@ public sealed class ToolProvisioner
         await using (var dst = File.Create(zipPath))
             await src.CopyToAsync(dst, ct).ConfigureAwait(false);
 
+        // Both are extracted to .tmp files first and ffmpeg.exe, which HasFfmpeg checks, is moved
+        // in last, so an extraction that fails halfway leaves no tool that looks ready.
         using (var zip = ZipFile.OpenRead(zipPath))
         {
             foreach (var entry in zip.Entries)
@@ -153,9 +155,11 @@ public sealed class ToolProvisioner
                 var name = Path.GetFileName(entry.FullName);
                 if (name.Equals("ffmpeg.exe", StringComparison.OrdinalIgnoreCase)
                     || name.Equals("ffprobe.exe", StringComparison.OrdinalIgnoreCase))
-                    entry.ExtractToFile(Path.Combine(ToolsDir, name), overwrite: true);
+                    entry.ExtractToFile(Path.Combine(ToolsDir, name + ".tmp"), overwrite: true);
             }
         }
+        File.Move(Path.Combine(ToolsDir, "ffprobe.exe.tmp"), Path.Combine(ToolsDir, "ffprobe.exe"), overwrite: true);
+        File.Move(FfmpegPath + ".tmp", FfmpegPath, overwrite: true);
 
         try { File.Delete(zipPath); } catch { }
     }
