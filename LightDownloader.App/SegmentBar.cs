@@ -17,8 +17,6 @@ public sealed class SegmentBar : FrameworkElement
 	// [start as a fraction of the file, share of the file, fill between 0 and 1]
 	private (double Start, double Share, double Fill)[] _parts = Array.Empty<(double, double, double)>();
 
-	public SegmentBar() {}
-
 	public void Update(IReadOnlyList<SegmentState> segments, long total)
 	{
 		if (total <= 0 || segments.Count == 0)

@@ -70,7 +70,7 @@ public partial class SettingsWindow : Window
 	}
 
 	private void OnDefaultTypes(object sender, RoutedEventArgs e) =>
-		TypesBox.Text = "3GP 7Z AAC ACE AIF APK ARJ ASF AVI BIN BZ2 EXE GZ GZIP IMG ISO LZH M4A M4V MKV MOV MP3 MP4 MPA MPE MPEG MPG MSI MSU OGG OGV PDF PLJ PPS PPT QT R0* R1* RA RAR RM RMVB SEA SIT SITX TAR TIF TIFF WAV WMA WMV Z ZIP WEBM FLAC XZ TGZ ZST DMG DEB RPM MSIX";
+		TypesBox.Text = AppSettings.DefaultFileTypes;
 
 	// Open a store page in one specific browser so its "Add to Chrome/Firefox" button works.
 	private void OnChromeExtension(object sender, RoutedEventArgs e) =>
