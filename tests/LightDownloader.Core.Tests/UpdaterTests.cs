@@ -23,7 +23,7 @@ public class UpdaterTests
     {
         var updater = Updater();
         var info = await updater.CheckAsync(new Version(2, 0, 9, 0));
-        Assert.Equal(("v2.1.0", "Faster resume.", (long)_installer.Length), (info!.Version, info.Notes, info.Size));
+        Assert.Equal(("v2.1.0", "Faster resume.", _installer.Length), (info!.Version, info.Notes, info.Size));
         Assert.Null(await updater.CheckAsync(new Version(2, 1, 0, 0)));
         Assert.Null(await updater.CheckAsync(new Version(3, 0, 0, 0)));
     }
